@@ -115,11 +115,9 @@ namespace UPMHash.Cli
 
             try
             {
-                // Convert.ToInt32 also throws OverflowException for values beyond int range, which
-                // this catch does not handle and which would escape Run.
                 m_Timestamp = Convert.ToInt32(m_Arguments[1]);
             }
-            catch (FormatException)
+            catch (Exception e) when (e is FormatException || e is OverflowException)
             {
                 Console.Write($"The provided timestamp {m_Arguments[1]} could not be parsed");
                 ShowUsage();
