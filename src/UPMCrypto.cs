@@ -120,11 +120,11 @@ namespace UPMHash.Cli
                 {
                     using FileStream fileStream = new FileStream(path.Path, FileMode.Open);
                     byte[] buffer = new byte[8192];
-                    // The whole buffer is decoded each time and trailing NULs are trimmed, so
-                    // stale bytes from a short last read can be included.
-                    while (fileStream.Read(buffer, 0, buffer.Length) > 0)
+                    int bytesRead;
+                    // Only the bytes read are decoded, and NULs at either end of them are trimmed.
+                    while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        string fileContent = Encoding.UTF8.GetString(buffer);
+                        string fileContent = Encoding.UTF8.GetString(buffer, 0, bytesRead);
                         fileContent = fileContent.Replace("\r\n", "\n").Trim('\0');
                         byte[] canonicalFileBytes = Encoding.UTF8.GetBytes(fileContent);
                         instance.TransformBlock(canonicalFileBytes, 0, canonicalFileBytes.Length, canonicalFileBytes, 0);
