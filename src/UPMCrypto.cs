@@ -118,17 +118,42 @@ namespace UPMHash.Cli
 
                 if (!path.IsEmptyFolder)
                 {
-                    using FileStream fileStream = new FileStream(path.Path, FileMode.Open);
+                    using FileStream fileStream = new FileStream(path.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     byte[] buffer = new byte[8192];
+                    char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+                    Decoder decoder = Encoding.UTF8.GetDecoder();
+                    string heldCr = "";
+                    int heldNuls = 0;
+                    bool contentStarted = false;
                     int bytesRead;
-                    // Only the bytes read are decoded, and NULs at either end of them are trimmed.
-                    while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) > 0)
+                    // The content is canonicalised as a whole, read by read: the decoder keeps a
+                    // character split between reads, a trailing CR waits for the next read so a split
+                    // CRLF still becomes LF, and trailing NULs are only counted until other content
+                    // follows them, so only NULs at either end of the file are trimmed.
+                    do
                     {
-                        string fileContent = Encoding.UTF8.GetString(buffer, 0, bytesRead);
-                        fileContent = fileContent.Replace("\r\n", "\n").Trim('\0');
-                        byte[] canonicalFileBytes = Encoding.UTF8.GetBytes(fileContent);
+                        bytesRead = fileStream.Read(buffer, 0, buffer.Length);
+                        int charCount = decoder.GetChars(buffer, 0, bytesRead, chars, 0, bytesRead == 0);
+                        string fileContent = (heldCr + new string(chars, 0, charCount)).Replace("\r\n", "\n");
+                        if (!contentStarted)
+                        {
+                            fileContent = fileContent.TrimStart('\0');
+                            contentStarted = fileContent.Length > 0;
+                        }
+                        string canonicalContent = fileContent.TrimEnd('\0');
+                        int trailingNuls = fileContent.Length - canonicalContent.Length;
+                        heldCr = bytesRead > 0 && trailingNuls == 0 && canonicalContent.EndsWith('\r') ? "\r" : "";
+                        canonicalContent = canonicalContent.Substring(0, canonicalContent.Length - heldCr.Length);
+                        if (canonicalContent.Length > 0)
+                        {
+                            canonicalContent = new string('\0', heldNuls) + canonicalContent;
+                            heldNuls = 0;
+                        }
+                        heldNuls += trailingNuls;
+                        byte[] canonicalFileBytes = Encoding.UTF8.GetBytes(canonicalContent);
                         instance.TransformBlock(canonicalFileBytes, 0, canonicalFileBytes.Length, canonicalFileBytes, 0);
                     }
+                    while (bytesRead > 0);
                 }
 
                 instance.TransformFinalBlock(new byte[] { }, 0, 0);

@@ -102,11 +102,20 @@ namespace UPMHash.Cli.Tests
         }
 
         [Fact]
-        public void FileLongerThanTheReadBuffer_HashesOnlyItsOwnBytes()
+        public void FileLongerThanTheReadBuffer_IsHashedAsAWhole()
         {
-            Write("f.txt", new string('x', 8192) + new string('y', 10));
-
+            string x = new string('x', 8191);
+            Write("f.txt", x + "x" + new string('y', 10));
             Assert.Equal("f9550b03c4d756ace168bd61eb1540236fd1674db278e34436da5360b9585a2c", Hash("f.txt", "0"));
+
+            // A character, a CRLF or NULs that straddle the end of the first read.
+            Write("e.txt", x + "\u00e9" + new string('y', 10));
+            Assert.Equal("7d80d77553edb5478cded1300f3c1243c2f8473570eec7b7f288ea16edf5d9b2", Hash("e.txt", "0"));
+            Write("lf.txt", x + "\n" + new string('y', 10));
+            Write("crlf.txt", x + "\r\n" + new string('y', 10));
+            Assert.Equal(Hash("lf.txt"), Hash("crlf.txt"));
+            Write("nul.txt", x + "\0\0" + new string('y', 10));
+            Assert.Equal("1a06a819ed4f37de8df8afebadc5bf398b025151bad2205659058dfbfa8979f3", Hash("nul.txt", "0"));
         }
 
         [Fact]
