@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
 
 namespace UPMHash.Cli
 {

@@ -1,7 +1,5 @@
 using System;
-using System.Reflection;
 using System.Threading.Tasks;
-using UPMHash.Cli;
 
 namespace UPMHash.Cli
 {

@@ -1,11 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Tar;
-using DirectoryNotFoundException = System.IO.DirectoryNotFoundException;
-using Path = System.IO.Path;
 
 namespace UPMHash.Cli
 {
