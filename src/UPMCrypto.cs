@@ -52,10 +52,10 @@ namespace UPMHash.Cli
 
             // Per-file hashes run in parallel, so sorting them afterwards makes the result
             // independent of enumeration and completion order.
-            var tasks = await Task.WhenAll(filePaths.Select(f => GetPathHashAsync(basePath, f)).ToList());
+            var pathHashes = await Task.WhenAll(filePaths.Select(f => GetPathHashAsync(basePath, f)).ToList());
             // Sorting the hashes rather than the paths means the order does not depend on file
             // names, except that the names are part of each file hash.
-            string[] orderedPathHashes = tasks.OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToArray();
+            string[] orderedPathHashes = pathHashes.OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToArray();
 
             foreach (string pathHash in orderedPathHashes)
             {
