@@ -13,9 +13,8 @@ namespace UPMHash.Cli
 
         public TempDirectory()
         {
-            var tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
-            Directory.CreateDirectory(tempPath);
-            Path = tempPath;
+            Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
+            Directory.CreateDirectory(Path);
         }
 
         public void Dispose()

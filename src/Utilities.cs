@@ -17,7 +17,7 @@ namespace UPMHash.Cli
 
         public bool IsFile(string path)
         {
-            return System.IO.File.Exists(path);
+            return File.Exists(path);
         }
 
         /// <summary>
@@ -75,7 +75,6 @@ namespace UPMHash.Cli
             using GZipInputStream gzipStream = new GZipInputStream(fileStream);
             using TarArchive tarArchive = TarArchive.CreateInputTarArchive(gzipStream, System.Text.Encoding.Default);
             tarArchive.ExtractContents(destFolder);
-            return;
         }
 
         /// <summary>
