@@ -39,7 +39,7 @@ namespace UPMHash.Cli
             }
 
             // Symlinked files and folders are skipped, so their targets never enter the hash.
-            var filesWithoutReparsePoints = files.Where(f => !((File.GetAttributes(f) & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint));
+            var filesWithoutReparsePoints = files.Where(f => (File.GetAttributes(f) & FileAttributes.ReparsePoint) != FileAttributes.ReparsePoint);
             if (hasFiles)
             {
                 paths.AddRange(filesWithoutReparsePoints.Select(f => new HashPath { Path = f, IsEmptyFolder = false }));
